@@ -32,11 +32,11 @@ namespace FbPerformance
                 var th = new TransactionHelper();
                 var sw = Stopwatch.StartNew();
 
-                // Passes a null transaction; the statement text comes from the pingstatement app
+                // Runs in th's transaction; the statement text comes from the pingstatement app
                 // setting and its result is not used, only the time it takes.
                 var currentTimestamp = Repository.FindOneDsql<System.DateTime>(
                     ConfigurationManager.AppSettings["pingstatement"],
-                    null,
+                    th.Transaction,
                     RepositoryExtentions.DateTimeListMapper("current_timestamp"));
                 sw.Stop();
                 var swDispose = Stopwatch.StartNew();

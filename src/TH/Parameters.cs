@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using System.Runtime.Remoting.Messaging;
 using FirebirdSql.Data.FirebirdClient;
 
 namespace FbPerformance.TH

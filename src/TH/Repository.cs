@@ -241,8 +241,9 @@ namespace FbPerformance.TH
         }
 
         /// <summary>
-        /// Error -803 is thrown here as ViolationOfPrimaryOrUniqueKeyConstraing, not returned, so
-        /// callers get that type in place of FbCustomException.
+        /// Error 335544665, a primary or unique key violation, is thrown here as
+        /// ViolationOfPrimaryOrUniqueKeyConstraing, not returned, so callers get that type in place
+        /// of FbCustomException.
         /// </summary>
         private static FbCustomException CreateFbCustomException(string procedureName, IEnumerable<IDbDataParameter> parameters, FbException fe)
         {
@@ -250,7 +251,7 @@ namespace FbPerformance.TH
             // Message holds the provider text, statement or procedure name, each parameter as name
             // and value, then the error code.
             message += $"Procedure: {procedureName}{Environment.NewLine}Parameters:{Environment.NewLine}{GetParametersAfString(parameters)}{Environment.NewLine}{fe.ErrorCode}";
-            if (fe.ErrorCode == -803)
+            if (fe.ErrorCode == 335544665)
             {
                 throw new ViolationOfPrimaryOrUniqueKeyConstraing(message, fe);
             }

@@ -62,17 +62,12 @@ namespace FbPerformance.TH
         }
 
         /// <summary>
-        /// The chained constructor runs Initialize before the string is set. With a null
-        /// transaction, the new connection therefore uses the default database, not
-        /// connectionString.
+        /// The string is set before Initialize, so with a null transaction the new connection
+        /// opens connectionString's database.
         /// </summary>
-        public TransactionHelper(string connectionString, ref IDbTransaction transaction) : this(ref transaction)
+        public TransactionHelper(string connectionString, ref IDbTransaction transaction)
         {
             this._connectionString = connectionString;
-        }
-
-        public TransactionHelper(ref IDbTransaction transaction)
-        {
             Initialize(ref transaction);
 
             // Keeps an existing wrapper instead of wrapping it again. Otherwise the caller's ref
@@ -86,6 +81,10 @@ namespace FbPerformance.TH
             }
 
             Connection = transaction.Connection;
+        }
+
+        public TransactionHelper(ref IDbTransaction transaction) : this(null, ref transaction)
+        {
         }
 
         public TransactionHelper(TransactionHelper helper)
