@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using CommandLine;
+using CommandLine.Text;
 using FbPerformance.TH;
 
 namespace FbPerformance
@@ -20,11 +21,13 @@ namespace FbPerformance
             result.WithParsed(taskArgs =>
             {
                 _args = taskArgs;
-            });
+            }).WithNotParsed(errs => Console.WriteLine(HelpText.AutoBuild(result)));
         }
 
         public void Run()
         {
+            if (_args == null)
+                return;
             for (var i = 0; i < _args.Count; i++)
             {
                 // Progress is printed before each block of 100, so it shows the count already

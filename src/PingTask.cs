@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Configuration;
 using System.Threading;
 using CommandLine;
+using CommandLine.Text;
 using FbPerformance.TH;
 
 namespace FbPerformance
@@ -17,14 +18,17 @@ namespace FbPerformance
             result.WithParsed(taskArgs =>
             {
                 _args = taskArgs;
-            });
+            }).WithNotParsed(errs => Console.WriteLine(HelpText.AutoBuild(result)));
         }
 
         /// <summary>
-        /// Loops forever; only an exception or killing the process stops it.
+        /// Loops forever once its options are parsed; only an exception or killing the process
+        /// stops it.
         /// </summary>
         public void Run()
         {
+            if (_args == null)
+                return;
             while (true)
             {
                 // Connect and transaction start are timed inside TransactionHelper and read back

@@ -157,7 +157,7 @@ namespace FbPerformance.TH
             {
                 if (value is Wrapper)
                 {
-                    (this._ref as Wrapper).SetValue(value as Wrapper);
+                    (this._ref as Wrapper).Set(value as Wrapper);
                 }
                 else
                 {

@@ -264,8 +264,14 @@ namespace FbPerformance.TH
                 try { AcceptTransaction(); }
                 catch { }
             }
-            // Only a helper that owns its resources closes the connection and disposes the
-            // commands, the transaction and the connection.
+            // Every helper disposes the commands it created; only a helper that owns its
+            // resources closes the connection and disposes the transaction and the connection.
+            var commands = from x in this.commands where x != null select x;
+            foreach (var command in commands)
+            {
+                try { command.Dispose(); }
+                catch { }
+            }
             if (!IsReused)
             {
                 if (Connection.State != ConnectionState.Closed)
@@ -274,12 +280,6 @@ namespace FbPerformance.TH
                     catch { }
                 }
 
-                var commands = from x in this.commands where x != null select x;
-                foreach (var command in commands)
-                {
-                    try { command.Dispose(); }
-                    catch { }
-                }
                 Transaction.Dispose();
                 Connection.Dispose();
             }

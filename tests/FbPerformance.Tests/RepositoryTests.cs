@@ -53,6 +53,9 @@ namespace FbPerformance.Tests
             Repository.ExecuteNonQuery("repository_double", null,
                 Repository.CreateDataParameter("x", 21), Repository.CreateOutParameter("y", y, DbType.Int32));
             Assert.Equal(42, y.Value);
+            // Assigning another wrapper to Ref copies its value into the caller's wrapper.
+            ((FbOutParameterWrapper<Wrapper<int>>)Repository.CreateOutParameter("y", y, DbType.Int32)).Ref = new Wrapper<int>(5);
+            Assert.Equal(5, y.Value);
         }
 
         [Fact]
