@@ -47,8 +47,7 @@ namespace FbPerformance.TH
                     // FbException is turned into FbCustomException with the statement and
                     // parameter values in the message.
                     transactionHelper.RejectTransation();
-                    var fbCustomException = CreateFbCustomException(procedureName, parameters, fbException);
-                    throw fbCustomException;
+                    throw CreateFbCustomException(procedureName, parameters, fbException);
                 }
                 catch (Exception)
                 {
@@ -83,8 +82,7 @@ namespace FbPerformance.TH
                 catch (FbException fbException)
                 {
                     transactionHelper.RejectTransation();
-                    var fbCustomException = CreateFbCustomException(statementText, parameters, fbException);
-                    throw fbCustomException;
+                    throw CreateFbCustomException(statementText, parameters, fbException);
                 }
                 catch (Exception)
                 {
@@ -119,8 +117,7 @@ namespace FbPerformance.TH
                 catch (FbException fbException)
                 {
                     transactionHelper.RejectTransation();
-                    var fbCustomException = CreateFbCustomException(statementText, parameters, fbException);
-                    throw fbCustomException;
+                    throw CreateFbCustomException(statementText, parameters, fbException);
                 }
                 catch (Exception)
                 {
@@ -157,8 +154,7 @@ namespace FbPerformance.TH
                 catch (FbException fbException)
                 {
                     transactionHelper.RejectTransation();
-                    var fbCustomException = CreateFbCustomException(statementText, parameters, fbException);
-                    throw fbCustomException;
+                    throw CreateFbCustomException(statementText, parameters, fbException);
                 }
                 catch (Exception)
                 {
@@ -193,8 +189,7 @@ namespace FbPerformance.TH
                 catch (FbException fbException)
                 {
                     transactionHelper.RejectTransation();
-                    var fbCustomException = CreateFbCustomException(statementText, parameters, fbException);
-                    throw fbCustomException;
+                    throw CreateFbCustomException(statementText, parameters, fbException);
                 }
                 catch (Exception)
                 {
@@ -229,8 +224,7 @@ namespace FbPerformance.TH
                 catch (FbException fbException)
                 {
                     transactionHelper.RejectTransation();
-                    var fbCustomException = CreateFbCustomException(procedureName, parameters, fbException);
-                    throw fbCustomException;
+                    throw CreateFbCustomException(procedureName, parameters, fbException);
                 }
                 catch (Exception)
                 {
@@ -279,9 +273,7 @@ namespace FbPerformance.TH
             MapReaderToEntitiesWithTransaction<T> mapper,
             params IDbDataParameter[] parameters)
         {
-            var results = FindOneDbWorkMapReaderToEntitiesWithTransaction(procedureName, parameters, transaction, mapper);
-
-            return results;
+            return FindOneDbWorkMapReaderToEntitiesWithTransaction(procedureName, parameters, transaction, mapper);
         }
 
         static T FindOneDbWorkMapReaderToEntitiesWithTransaction<T>(string procedureName, IDbDataParameter[] parameters, IDbTransaction transaction, MapReaderToEntitiesWithTransaction<T> mapper)
@@ -307,8 +299,7 @@ namespace FbPerformance.TH
                 catch (FbException fbException)
                 {
                     transactionHelper.RejectTransation();
-                    var fbCustomException = CreateFbCustomException(procedureName, parameters, fbException);
-                    throw fbCustomException;
+                    throw CreateFbCustomException(procedureName, parameters, fbException);
                 }
                 catch (Exception)
                 {
@@ -324,9 +315,7 @@ namespace FbPerformance.TH
             MapReaderToEntities<T> mapper,
             params IDbDataParameter[] parameters)
         {
-            var results = FindOneDbWorkMapReaderToEntities(procedureName, parameters, transaction, mapper);
-
-            return results;
+            return FindOneDbWorkMapReaderToEntities(procedureName, parameters, transaction, mapper);
         }
 
         static T FindOneDbWorkMapReaderToEntities<T>(string procedureName, IDbDataParameter[] parameters, IDbTransaction transaction, MapReaderToEntities<T> mapper)
@@ -350,8 +339,7 @@ namespace FbPerformance.TH
                 catch (FbException fbException)
                 {
                     transactionHelper.RejectTransation();
-                    var fbCustomException = CreateFbCustomException(procedureName, parameters, fbException);
-                    throw fbCustomException;
+                    throw CreateFbCustomException(procedureName, parameters, fbException);
                 }
                 catch (Exception)
                 {
@@ -386,8 +374,7 @@ namespace FbPerformance.TH
                 catch (FbException fbException)
                 {
                     transactionHelper.RejectTransation();
-                    var fbCustomException = CreateFbCustomException(procedureName, parameters, fbException);
-                    throw fbCustomException;
+                    throw CreateFbCustomException(procedureName, parameters, fbException);
                 }
                 catch (Exception)
                 {
@@ -421,8 +408,7 @@ namespace FbPerformance.TH
                 catch (FbException fbException)
                 {
                     transactionHelper.RejectTransation();
-                    var fbCustomException = CreateFbCustomException(sql, parameters, fbException);
-                    throw fbCustomException;
+                    throw CreateFbCustomException(sql, parameters, fbException);
                 }
                 catch (Exception)
                 {
