@@ -142,8 +142,7 @@ namespace FbPerformance.TH
             if (byteArray != null)
             {
                 var isoEncoding = Encoding.GetEncoding("iso-8859-1");
-                var stringFromByteArray = isoEncoding.GetString(byteArray);
-                return stringFromByteArray;
+                return isoEncoding.GetString(byteArray);
             }
             else
                 return null;
@@ -161,8 +160,7 @@ namespace FbPerformance.TH
                 return null;
 
             var isoEncoding = Encoding.GetEncoding("iso-8859-1");
-            var byteArray = isoEncoding.GetBytes(stringToConvert);
-            return byteArray;
+            return isoEncoding.GetBytes(stringToConvert);
         }
 
         #region ather extension methods

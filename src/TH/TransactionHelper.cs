@@ -205,9 +205,7 @@ namespace FbPerformance.TH
 
         public static IDbDataParameter CreateDataParameter(string parameterName, DbType type, object value)
         {
-            var Param = new FbParameter { ParameterName = parameterName, DbType = type };
-            Param.Value = value;
-            return Param;
+            return new FbParameter { ParameterName = parameterName, DbType = type, Value = value };
         }
 
         public static IDataParameter CreateIdentityDataParameter(string parameterName, int? value)
