@@ -213,7 +213,7 @@ namespace FbPerformance.TH
             // Null, zero and negative ids all become a null parameter value; for example, -1 and 0
             // are both sent as null, and 7 is sent as 7.
             return CreateDataParameter(parameterName,
-                !value.HasValue ? (int?)null : (value.Value <= 0) ? (int?)null : (int?)value.Value);
+                !value.HasValue ? null : (value.Value <= 0) ? (int?)null : value.Value);
         }
 
 
